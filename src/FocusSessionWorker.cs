@@ -37,7 +37,7 @@ public sealed class FocusSessionWorker
         using IWorkerLease? lease = _workerLock.TryAcquire();
         if (lease is null)
         {
-            return StandaloneRequestHandler.Failure(request, ResponseCode.AlreadyRunning, "A focus session is already running.");
+            return AlreadyRunning(request);
         }
 
         Process parent;
@@ -166,6 +166,9 @@ public sealed class FocusSessionWorker
             ResponseCode.Ok,
             new { active = true, domains = session.Domains, executables = session.Executables }),
         HelperOperation.Clear => _hosts.Unblock(relayed),
-        _ => StandaloneRequestHandler.Failure(relayed, ResponseCode.AlreadyRunning, "A focus session is already running."),
+        _ => AlreadyRunning(relayed),
     };
+
+    private static HelperResponse AlreadyRunning(HelperRequest request) =>
+        StandaloneRequestHandler.Failure(request, ResponseCode.AlreadyRunning, "A focus session is already running.");
 }
