@@ -245,12 +245,12 @@ public static class Protocol
     }
 
     /// <summary>
-    /// Fails when the property is missing or when its number isn't a whole value within Int32
-    /// range.
+    /// Fails when the property is missing, isn't a number, or when its number isn't a whole value
+    /// within Int32 range.
     /// </summary>
     private static int RequiredInt32(IReadOnlyDictionary<string, JsonElement> properties, string name)
     {
-        if (!properties.TryGetValue(name, out JsonElement value) || !value.TryGetInt32(out int result))
+        if (!properties.TryGetValue(name, out JsonElement value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out int result))
         {
             throw new ProtocolException($"Property '{name}' must be an integer.");
         }

@@ -11,6 +11,7 @@ public sealed class ProtocolTests
     [InlineData("""{"protocolVersion":1,"requestId":"r","requestId":"r","operation":"status"}""")]
     [InlineData("""{"protocolVersion":2,"requestId":"r","operation":"status"}""")]
     [InlineData("""{"protocolVersion":1.5,"requestId":"r","operation":"status"}""")]
+    [InlineData("""{"protocolVersion":"1","requestId":"r","operation":"status"}""")]
     [InlineData("""{"protocolVersion":1,"requestId":"","operation":"status"}""")]
     [InlineData("""{"protocolVersion":1,"requestId":"r","operation":"stop"}""")]
     [InlineData("""{"protocolVersion":1,"requestId":"r","operation":"status","domains":[]}""")]
