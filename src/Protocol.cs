@@ -180,7 +180,7 @@ public static class Protocol
         JsonDocument parsed;
         try
         {
-            parsed = JsonDocument.Parse(json, default(JsonDocumentOptions));
+            parsed = JsonDocument.Parse(json);
         }
         catch (JsonException exception)
         {
@@ -197,7 +197,6 @@ public static class Protocol
         // Each name must be one of the five envelope names and may appear only once.
         var properties = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
         var allowed = new HashSet<string>(["protocolVersion", "requestId", "success", "code", "details"], StringComparer.Ordinal);
-        root = document.RootElement;
         foreach (JsonProperty property in root.EnumerateObject())
         {
             if (!allowed.Contains(property.Name) || !properties.TryAdd(property.Name, property.Value))

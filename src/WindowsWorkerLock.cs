@@ -9,8 +9,6 @@
 using System.Security.AccessControl;
 using System.Collections.Concurrent;
 using System.Security.Principal;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace FocusPomodoro.Helper;
 
